@@ -1,0 +1,9 @@
+namespace Forja.App.Servicos;
+
+public enum TipoArquivo
+{
+    Pdf,
+    Imagem,
+    Documento,
+    Outro,
+}
