@@ -13,7 +13,7 @@ public static class Instancia
 
     /// <summary>(porta, token) de um Forja.App já rodando, ou null. Só acredita no aviso se o PID ainda está vivo E
     /// a porta responde em /api/vivo; qualquer falha devolve null.</summary>
-    public static (int, string)? Existente()
+    public static (int porta, string token)? Existente()
     {
         try
         {
