@@ -19,7 +19,7 @@ internal static class Apoio
     public static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "jalrorio-testes", Guid.NewGuid().ToString("N")[..12])).FullName;
 
     /// <summary>PDF de <paramref name="paginas"/> páginas A4 com uma linha de texto em cada; opcionalmente com senha ou assinado.</summary>
-    public static string Pdf(int paginas, string? senha = null, bool assinado = false, Action<SKCanvas, int>? desenho = null, string nome = "doc.pdf")
+    public static string Pdf(int paginas, string? senha = null, bool assinado = false, Action<SKCanvas, int>? desenho = null, string nome = "doc.pdf", int largura = 595)
     {
         var caminho = Path.Combine(Temp(), nome);
         using (var fs = File.Create(caminho))
@@ -27,7 +27,7 @@ internal static class Apoio
         using (var fonte = new SKFont(CatalogoFontes.Padrao.Buscar("DejaVu Sans", false, false, out _), 18))
             for (int i = 1; i <= paginas; i++)
             {
-                var c = doc.BeginPage(595, 842);
+                var c = doc.BeginPage(largura, 842);
                 if (desenho is null) c.DrawText($"Linha da pagina {i}", 72, 100, SKTextAlign.Left, fonte, new SKPaint { Color = SKColors.Black });
                 else desenho(c, i);
                 doc.EndPage();
@@ -81,6 +81,40 @@ internal static class Apoio
 
     public static async Task<ArquivoEntrada> Receber(Armazem armazem, byte[] dados, string nome)
         => await armazem.ReceberAsync(nome, new MemoryStream(dados), CancellationToken.None);
+}
+
+/// <summary>Armazem e GerenciadorTarefas ligados como no Program, com a saída numa pasta temporária.</summary>
+public sealed class Bancada
+{
+    public Armazem Armazem { get; } = new();
+    public Configuracoes Config { get; } = new() { PastaSaida = Apoio.Temp() };
+    public GerenciadorTarefas Tarefas { get; }
+    public Bancada() => Tarefas = new GerenciadorTarefas(Armazem, () => Config);
+
+    public async Task<List<ArquivoEntrada>> Receber(params string[] caminhos)
+    {
+        var lista = new List<ArquivoEntrada>();
+        foreach (var c in caminhos) lista.Add(await Apoio.Receber(Armazem, c));
+        return lista;
+    }
+
+    public Tarefa Iniciar(string ferramenta, IEnumerable<ArquivoEntrada> a, object? opcoes = null, string? senha = null, IEnumerable<ArquivoEntrada>? b = null)
+        => Tarefas.Iniciar(new PedidoTarefa
+        {
+            Ferramenta = ferramenta, Arquivos = a.Select(x => x.Id).ToList(), ArquivosB = (b ?? []).Select(x => x.Id).ToList(),
+            Opcoes = JsonSerializer.SerializeToElement(opcoes ?? new { }), Senha = senha,
+        });
+
+    /// <summary>Inicia e consulta a tarefa até o fim.</summary>
+    public async Task<Tarefa> Rodar(string ferramenta, IEnumerable<ArquivoEntrada> a, object? opcoes = null, string? senha = null, IEnumerable<ArquivoEntrada>? b = null)
+    {
+        var t = Iniciar(ferramenta, a, opcoes, senha, b);
+        for (int i = 0; i < 1200 && t.Estado == "executando"; i++) await Task.Delay(100);
+        return t;
+    }
+
+    /// <summary>Resumo para as mensagens de falha.</summary>
+    public static string Json(Tarefa t) => JsonSerializer.Serialize(t.Json());
 }
 
 /// <summary>O programa como o README o inicia (--sem-janela), com a licença exigida e os dados numa pasta temporária.</summary>
