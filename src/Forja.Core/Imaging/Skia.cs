@@ -25,6 +25,14 @@ internal static class Skia
         return s;
     }
 
+    /// <summary>PNG (Gray fica em cinza).</summary>
+    public static byte[] Png(Bitmap bmp)
+    {
+        using var s = ParaSkia(bmp);
+        using var dados = s.Encode(SKEncodedImageFormat.Png, 100);
+        return dados.ToArray();
+    }
+
     /// <summary>Converte para o formato pedido (Gray, Rgb ou Rgba); sem alfa, a transparência vai sobre branco.</summary>
     public static Bitmap DeSkia(SKBitmap s, PixelFormat formato)
     {
