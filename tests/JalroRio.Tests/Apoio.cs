@@ -146,7 +146,7 @@ public sealed class Bancada
     }
 
     /// <summary>Resumo para as mensagens de falha.</summary>
-    public static string Json(Tarefa t) => JsonSerializer.Serialize(t.Json());
+    public static string Json(Tarefa t) => JsonSerializer.Serialize(t.Json(), JsonSerializerOptions.Web);
 }
 
 /// <summary>O programa como o README o inicia (--sem-janela), com a licença exigida e os dados numa pasta temporária.</summary>

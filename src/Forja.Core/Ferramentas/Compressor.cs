@@ -1,3 +1,9 @@
+using Forja.Core.Imaging;
+using Forja.Core.Pdf;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
+
 namespace Forja.Core.Ferramentas;
 
 /// <summary>Resultado da compressão: cada campo é medido pela execução.</summary>
@@ -23,9 +29,150 @@ public sealed class ResultadoCompressao
     public List<string> Avisos { get; } = new();
 }
 
-/// <summary>Reduz o PDF recomprimindo as imagens das páginas.</summary>
+/// <summary>Reduz o PDF recomprimindo em JPEG as imagens das páginas e dos XObjects de formulário dentro delas.</summary>
 public static class Compressor
 {
+    /// <summary>Resolução (ppp), qualidade JPEG e nome de cada nível.</summary>
+    private static (int Dpi, int Qualidade, string Rotulo) Nivel(NivelCompressao n) => n switch
+    {
+        NivelCompressao.Medio => (200, 80, "Média"),
+        _ => (150, 65, "Recomendada"),
+    };
+
     public static ResultadoCompressao Comprimir(string entrada, string saida, OpcoesCompressao opcoes, IProgress<(double Fracao, string Texto)>? prog, CancellationToken ct)
-        => throw new NotImplementedException("comprimir");
+    {
+        var (dpi, qualidade, rotulo) = Nivel(opcoes.Nivel);
+        var senha = opcoes.Senha ?? PdfOperacoes.ProvedorDeSenha(entrada);
+        long original = new FileInfo(entrada).Length;
+        var r = Passada(entrada, saida, senha, opcoes.Cor, dpi, qualidade, prog, ct);
+        r.Tentativas = 1;
+        if (r.TamanhoFinal >= original)
+        {
+            // Não ficou menor: mais uma vez, com qualidade mais baixa.
+            r = Passada(entrada, saida, senha, opcoes.Cor, dpi, Math.Max(30, qualidade - 25), prog, ct);
+            r.Tentativas = 2;
+        }
+        if (r.TamanhoFinal >= original)
+        {
+            File.Copy(entrada, saida, true);
+            r.JaOtimizado = true;
+            r.TamanhoFinal = original;
+            r.Qualidade = qualidade;
+        }
+        r.TamanhoOriginal = original;
+        r.Reducao = original > 0 ? 100.0 * (original - r.TamanhoFinal) / original : 0;
+        r.Dpi = dpi;
+        r.Rotulo = rotulo;
+        return r;
+    }
+
+    private static ResultadoCompressao Passada(string entrada, string saida, string? senha, ModoCor cor, int dpi, int qualidade,
+        IProgress<(double Fracao, string Texto)>? prog, CancellationToken ct)
+    {
+        var r = new ResultadoCompressao { Qualidade = qualidade };
+        using var doc = LeitorPdf.Abrir(entrada, senha, PdfDocumentOpenMode.Modify);
+        if (PdfOperacoes.AvisoAssinatura(doc, entrada) is { } aviso) r.Avisos.Add(aviso);
+        var vistas = new HashSet<PdfDictionary>();
+        int imagens = 0, monocromaticas = 0;
+        for (int i = 0; i < doc.PageCount; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            prog?.Report((i * 90.0 / doc.PageCount, $"Página {i + 1} de {doc.PageCount}"));
+            var pagina = doc.Pages[i];
+            double larguraPol = pagina.Width.Point / 72, alturaPol = pagina.Height.Point / 72;
+
+            void Percorrer(PdfDictionary? recursos, bool emCamada)
+            {
+                var xobjs = recursos?.Elements.GetDictionary("/XObject");
+                if (xobjs is null) return;
+                foreach (var item in xobjs.Elements.Values)
+                {
+                    if (LeitorPdf.Resolver(item) is not PdfDictionary x || !vistas.Add(x)) continue;
+                    if (x.Elements.GetName("/Subtype") == "/Form") { Percorrer(x.Elements.GetDictionary("/Resources"), true); continue; }
+                    if (x.Elements.GetName("/Subtype") != "/Image") continue;
+                    imagens++;
+                    if (emCamada) r.ImagensEmCamadas++;
+                    if (x.Elements.GetInteger("/BitsPerComponent") == 1 || x.Elements.GetBoolean("/ImageMask"))
+                    {
+                        monocromaticas++;
+                        r.ImagensSemPerdas++;
+                        r.DpiTexto = Math.Max(r.DpiTexto, (int)Math.Round(x.Elements.GetInteger("/Width") / larguraPol));
+                        continue;
+                    }
+                    var resultado = Recomprimir(x, larguraPol * dpi, alturaPol * dpi, cor, qualidade);
+                    if (resultado is null) continue;
+                    if (resultado.Value.Trocou) r.ImagensRecomprimidas++; else r.ImagensSemPerdas++;
+                    if (resultado.Value.Trocou && resultado.Value.Cinza) r.Cinza = true;
+                    if (resultado.Value.Trocou && resultado.Value.Automatico) r.CinzaAutomatico = true;
+                }
+            }
+            Percorrer(pagina.Elements.GetDictionary("/Resources"), false);
+        }
+        r.PretoEBranco = imagens > 0 && monocromaticas == imagens;
+        r.Paginas = doc.PageCount;
+        prog?.Report((95, "Gravando…"));
+        doc.Options.CompressContentStreams = true;
+        doc.Options.NoCompression = false;
+        doc.Save(saida);
+        r.TamanhoFinal = new FileInfo(saida).Length;
+        return r;
+    }
+
+    /// <summary>Decodifica a imagem (DCT, ou Flate em DeviceRGB/DeviceGray, 8 bits), reduz ao limite da página e grava
+    /// em JPEG se ficar menor. Null quando a imagem não é de um tipo tratado.</summary>
+    private static (bool Trocou, bool Cinza, bool Automatico)? Recomprimir(PdfDictionary x, double maxLargura, double maxAltura, ModoCor cor, int qualidade)
+    {
+        var filtro = x.Elements["/Filter"] is PdfArray { Elements.Count: 1 } a ? a.Elements[0].ToString() : x.Elements.GetName("/Filter");
+        var espaco = x.Elements.GetName("/ColorSpace");
+        if (x.Stream is null || x.Elements.GetInteger("/BitsPerComponent") != 8 || espaco is not ("/DeviceRGB" or "/DeviceGray")
+            || x.Elements.ContainsKey("/Mask") || x.Elements.ContainsKey("/Decode") || filtro is not ("/DCTDecode" or "/FlateDecode")) return null;
+        int w = x.Elements.GetInteger("/Width"), h = x.Elements.GetInteger("/Height");
+        Bitmap bmp;
+        try
+        {
+            if (filtro == "/DCTDecode") bmp = ImageLoader.Load(x.Stream.Value)[0].Image ?? throw new InvalidDataException();
+            else
+            {
+                var formato = espaco == "/DeviceGray" ? PixelFormat.Gray : PixelFormat.Rgb;
+                var px = x.Stream.UnfilteredValue;
+                if (px.Length < w * h * Bitmap.Canais(formato)) return null;
+                bmp = new Bitmap(w, h, formato, px[..(w * h * Bitmap.Canais(formato))]);
+            }
+        }
+        catch (Exception e) when (e is InvalidDataException or ArgumentException) { return null; }
+        if (bmp.Format == PixelFormat.Rgba) bmp = ImageOps.FlattenAlpha(bmp, 255, 255, 255);
+
+        bool automatico = cor == ModoCor.Automatico && bmp.Format == PixelFormat.Rgb && QuaseCinza(bmp);
+        if (bmp.Format == PixelFormat.Rgb && (cor == ModoCor.Cinza || automatico)) bmp = ParaCinza(bmp);
+        var f = Math.Min(1, Math.Min(maxLargura / bmp.Width, maxAltura / bmp.Height));
+        if (f < 1) bmp = Resampler.Resize(bmp, Math.Max(1, (int)(bmp.Width * f)), Math.Max(1, (int)(bmp.Height * f)));
+        var jpeg = JpegEncoder.Encode(bmp, qualidade);
+        bool cinza = bmp.Format == PixelFormat.Gray;
+        if (jpeg.Length >= x.Stream.Length) return (false, cinza, automatico);
+        x.Stream.Value = jpeg;
+        x.Elements["/Filter"] = new PdfName("/DCTDecode");
+        x.Elements.Remove("/DecodeParms");
+        x.Elements["/Width"] = new PdfInteger(bmp.Width);
+        x.Elements["/Height"] = new PdfInteger(bmp.Height);
+        x.Elements["/ColorSpace"] = new PdfName(cinza ? "/DeviceGray" : "/DeviceRGB");
+        return (true, cinza, automatico);
+    }
+
+    /// <summary>Quase nenhum pixel com diferença visível entre os canais.</summary>
+    private static bool QuaseCinza(Bitmap bmp)
+    {
+        var p = bmp.Pixels;
+        int total = 0, coloridos = 0, passo = Math.Max(1, bmp.Width * bmp.Height / 20000) * 3;
+        for (int i = 0; i + 2 < p.Length; i += passo, total++)
+            if (Math.Max(Math.Abs(p[i] - p[i + 1]), Math.Max(Math.Abs(p[i + 1] - p[i + 2]), Math.Abs(p[i] - p[i + 2]))) > 24) coloridos++;
+        return coloridos <= total / 200;
+    }
+
+    private static Bitmap ParaCinza(Bitmap rgb)
+    {
+        var g = new Bitmap(rgb.Width, rgb.Height, PixelFormat.Gray);
+        for (int i = 0, j = 0; j < g.Pixels.Length; i += 3, j++)
+            g.Pixels[j] = (byte)((rgb.Pixels[i] * 299 + rgb.Pixels[i + 1] * 587 + rgb.Pixels[i + 2] * 114) / 1000);
+        return g;
+    }
 }
