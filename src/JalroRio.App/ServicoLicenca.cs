@@ -33,7 +33,7 @@ MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEukxMWBDvjv2XMe4246M7My2Q6yfY
 
     public ServicoLicenca(string versaoApp)
     {
-        _ativ = new AtivacaoEvvoTro(Software, ChavePublicaPem, UrlPortal, versaoApp, Pastas.Dados);
+        _ativ = new AtivacaoEvvoTro(Software, ChavePublicaPem, Environment.GetEnvironmentVariable("FORJA_URL_LICENCAS") ?? UrlPortal, versaoApp, Pastas.Dados);
         _ultimo = _ativ.VerificarLocal();
     }
 

@@ -149,6 +149,29 @@ public sealed class Bancada
     public static string Json(Tarefa t) => JsonSerializer.Serialize(t.Json(), JsonSerializerOptions.Web);
 }
 
+/// <summary>O stand-in do portal (stubs/PortalEvvoTro.cs), servindo os arquivos de <see cref="Pasta"/>,
+/// e o programa apontado para ele.</summary>
+public sealed class Portal : IDisposable
+{
+    private readonly Process _p;
+    public string Pasta { get; } = Apoio.Temp();
+    public string Url { get; }
+    public Programa App { get; }
+
+    public Portal()
+    {
+        var raiz = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(raiz, "stubs"))) raiz = Path.GetDirectoryName(raiz)!;
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = raiz };
+        foreach (var a in new[] { "run", "stubs/PortalEvvoTro.cs", "--", "--pasta", Pasta }) psi.ArgumentList.Add(a);
+        _p = Process.Start(psi)!;
+        Url = _p.StandardOutput.ReadLine() ?? throw new InvalidOperationException("o stand-in do portal não iniciou");
+        App = new Programa(Url);
+    }
+
+    public void Dispose() { App.Dispose(); try { _p.Kill(true); } catch (InvalidOperationException) { } _p.Dispose(); }
+}
+
 /// <summary>O programa como o README o inicia (--sem-janela), com a licença exigida e os dados numa pasta temporária.</summary>
 public sealed class Programa : IDisposable
 {
@@ -158,7 +181,10 @@ public sealed class Programa : IDisposable
     public int Porta { get; }
     public HttpClient Http { get; }
 
-    public Programa()
+    /// <summary>Portal num endereço local sem servidor: o início não sai desta máquina.</summary>
+    public Programa() : this("http://127.0.0.1:9") { }
+
+    internal Programa(string portal)
     {
         var pasta = Directory.CreateDirectory(Path.Combine(Dados, "EvvoTro", "forja")).FullName;
         File.WriteAllText(Path.Combine(pasta, "config.json"), JsonSerializer.Serialize(new { VerificarAtualizacoes = false, PastaSaida = Apoio.Temp() }));
@@ -167,6 +193,8 @@ public sealed class Programa : IDisposable
         psi.ArgumentList.Add("--sem-janela");
         psi.Environment["XDG_DATA_HOME"] = Dados;
         psi.Environment["FORJA_EXIGIR_LICENCA"] = "1";
+        psi.Environment["FORJA_URL_LICENCAS"] = portal + "/ativacao/public";
+        psi.Environment["FORJA_URL_DOWNLOADS"] = portal + "/download/forja/";
         _p = Process.Start(psi)!;
         Url = _p.StandardOutput.ReadLine() ?? throw new InvalidOperationException("o programa não escreveu o endereço");
         Porta = new Uri(Url).Port;

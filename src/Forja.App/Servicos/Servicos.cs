@@ -158,7 +158,7 @@ public sealed partial class Armazem
 /// </summary>
 public sealed class Atualizador
 {
-    public const string UrlBase = "https://downloads.example/download/forja/";
+    public static readonly string UrlBase = Environment.GetEnvironmentVariable("FORJA_URL_DOWNLOADS") ?? "https://downloads.example/download/forja/";
     public const string InstaladorWindows = "JalroRio-Setup.exe";
     public const string ComandoUnix = "curl -fsSL https://downloads.example/download/forja/instalar.sh | bash";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
