@@ -34,6 +34,16 @@ public sealed class InicioTests : IClassFixture<Programa>
     }
 
     [Fact]
+    public async Task Pagina_CarregaOScript()
+    {
+        var pagina = await _app.Http.GetStringAsync("/");
+        Assert.Contains("<script src=\"app.js\"", pagina);
+        var script = await _app.Http.GetAsync("/app.js");
+        Assert.Equal("text/javascript", script.Content.Headers.ContentType!.MediaType);
+        Assert.Contains("/api/tarefas", await script.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Licenca_BloqueiaArquivosETarefas()
     {
         var envio = await _app.Http.PostAsync("/api/arquivos?nome=a.pdf", new ByteArrayContent([1, 2, 3]));
