@@ -187,7 +187,7 @@ public sealed class Programa : IDisposable
     internal Programa(string portal)
     {
         var pasta = Directory.CreateDirectory(Path.Combine(Dados, "EvvoTro", "forja")).FullName;
-        File.WriteAllText(Path.Combine(pasta, "config.json"), JsonSerializer.Serialize(new { VerificarAtualizacoes = false, PastaSaida = Apoio.Temp() }));
+        File.WriteAllText(Path.Combine(pasta, "config.json"), JsonSerializer.Serialize(new { PastaSaida = Apoio.Temp() }));
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "JalroRio.dll"));
         psi.ArgumentList.Add("--sem-janela");

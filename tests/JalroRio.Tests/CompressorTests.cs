@@ -109,7 +109,7 @@ public sealed class CompressorTests
             d.GetProperty("qualidade").GetInt32(), d.GetProperty("rotulo").GetString(), d.GetProperty("cinza").GetBoolean(),
             d.GetProperty("jaOtimizado").GetBoolean(), d.GetProperty("tentativas").GetInt32()));
         Assert.Equal(1239, PrimeiraImagem(t.Saidas[0].Caminho).Elements.GetInteger("/Width"));   // 595 pt a 150 ppp
-        using (var r = DocumentoRender.Abrir(t.Saidas[0].Caminho, null)) Assert.True(r.Renderizar(0, 30, true, false, 0, false).Pixels.Any(p => p > 0));
+        using (var r = DocumentoRender.Abrir(t.Saidas[0].Caminho, null)) Assert.Contains(r.Renderizar(0, 30, true, false, 0, false).Pixels, p => p > 0);
 
         var medio = await Comprimir(pdf, new { nivel = "Medio" });
         Assert.Equal((200, "Média"), (medio.D.GetProperty("dpi").GetInt32(), medio.D.GetProperty("rotulo").GetString()));

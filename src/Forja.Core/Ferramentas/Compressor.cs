@@ -55,6 +55,10 @@ public static class Compressor
         if (r.TamanhoFinal >= original)
         {
             File.Copy(entrada, saida, true);
+            // A saída é o original: nenhuma imagem foi trocada nela.
+            r.ImagensSemPerdas += r.ImagensRecomprimidas;
+            r.ImagensRecomprimidas = 0;
+            r.Cinza = r.CinzaAutomatico = false;
             r.JaOtimizado = true;
             r.TamanhoFinal = original;
             r.Qualidade = qualidade;
