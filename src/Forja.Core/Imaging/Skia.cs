@@ -43,7 +43,7 @@ internal static class Skia
             using var c = new SKCanvas(plano);
             c.Clear(SKColors.White);
             using var imagem = SKImage.FromBitmap(s);
-            c.DrawImage(imagem, 0, 0);
+            c.DrawImage(imagem, 0, 0, new SKSamplingOptions(SKFilterMode.Nearest));
         }
         var info = new SKImageInfo(s.Width, s.Height, formato == PixelFormat.Gray ? SKColorType.Gray8 : SKColorType.Rgba8888,
             formato == PixelFormat.Rgba ? SKAlphaType.Unpremul : SKAlphaType.Opaque);
