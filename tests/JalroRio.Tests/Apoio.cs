@@ -73,38 +73,6 @@ internal static class Apoio
         return [.. jpeg[..2], .. exif, .. jpeg[2..]];
     }
 
-    /// <summary>PNG de 1 bit em cinza: metade esquerda preta, direita branca.</summary>
-    public static byte[] PngMono(int w, int h)
-    {
-        var linhas = new MemoryStream();
-        for (int y = 0; y < h; y++)
-        {
-            linhas.WriteByte(0);
-            for (int b = 0; b < (w + 7) / 8; b++)
-            {
-                byte v = 0;
-                for (int k = 0; k < 8; k++) if (b * 8 + k >= w / 2) v |= (byte)(0x80 >> k);
-                linhas.WriteByte(v);
-            }
-        }
-        var z = new MemoryStream();
-        using (var zs = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Optimal, true)) linhas.WriteTo(zs);
-        var png = new MemoryStream();
-        png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10]);
-        void Bloco(string tipo, byte[] dados)
-        {
-            byte[] corpo = [.. System.Text.Encoding.ASCII.GetBytes(tipo), .. dados];
-            uint c = 0xFFFFFFFF;
-            foreach (var b in corpo) { c ^= b; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1; }
-            png.Write([.. BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(dados.Length)), .. corpo,
-                .. BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(~c))]);
-        }
-        Bloco("IHDR", [0, 0, (byte)(w >> 8), (byte)w, 0, 0, (byte)(h >> 8), (byte)h, 1, 0, 0, 0, 0]);
-        Bloco("IDAT", z.ToArray());
-        Bloco("IEND", []);
-        return png.ToArray();
-    }
-
     public static async Task<ArquivoEntrada> Receber(Armazem armazem, string caminho, string? nome = null)
     {
         await using var fs = File.OpenRead(caminho);

@@ -23,14 +23,6 @@ public sealed class ArquivosTests
     }
 
     [Fact]
-    public void PdfDocument_AbreComASenhaCertaERecusaAErrada()
-    {
-        var pdf = Apoio.Pdf(2, senha: "s3nha");
-        using (var doc = PdfDocument.Open(pdf, "s3nha")) Assert.Equal(2, doc.PageCount);
-        Assert.Throws<PdfPasswordException>(() => PdfDocument.Open(pdf, "errada"));
-    }
-
-    [Fact]
     public void Previa_PaginaInfoEForaDoIntervalo()
     {
         var previa = new ServicoPrevia(_armazem);

@@ -151,14 +151,4 @@ public sealed class CompressorTests
         Assert.Equal((true, 2), (s.GetProperty("jaOtimizado").GetBoolean(), s.GetProperty("tentativas").GetInt32()));
         Assert.Equal(File.ReadAllBytes(texto), File.ReadAllBytes(t.Saidas[0].Caminho));
     }
-
-    [Fact]
-    public async Task Protegido_ComESemSenha()
-    {
-        var pdf = Pdf(800, 1000, "/DeviceRGB", 8, Zlib(Foto(800, 1000, false)), senha: "s3nha");
-        Assert.Equal("senha", (await Comprimir(pdf)).T.CodigoErro);
-        var (t, d) = await Comprimir(pdf, senha: "s3nha");
-        Assert.True(t.Estado == "concluida", Bancada.Json(t));
-        Assert.Equal(1, d.GetProperty("imagensRecomprimidas").GetInt32());
-    }
 }

@@ -43,9 +43,6 @@ public sealed class ConversoesTests
         using var s = new MemoryStream();
         using (var entrada = z.Entries[0].Open()) entrada.CopyTo(s);
         using (var codec = SKCodec.Create(new MemoryStream(s.ToArray()))) Assert.Equal(SKColorType.Gray8, codec.Info.ColorType);
-
-        var protegido = await _b.Receber(Apoio.Pdf(1, senha: "s3nha"));
-        Assert.Equal("concluida", (await _b.Rodar("pdf-imagens", protegido, senha: "s3nha")).Estado);
     }
 
     [Fact]
@@ -78,22 +75,6 @@ public sealed class ConversoesTests
         var xobj = g.Pages[0].Resources.Elements.GetDictionary("/XObject")!;
         var imagem = (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)xobj.Elements.Values.First()!).Value;
         Assert.Equal(800, imagem.Elements.GetInteger("/Width"));
-    }
-
-    [Fact]
-    public async Task ImagensParaPdf_UmBitEOrientacaoExif()
-    {
-        var e = await _b.Receber(Arquivo(Apoio.PngMono(96, 96), "mono.png"),
-            Arquivo(Apoio.ComOrientacao(Apoio.Imagem(192, 96, SKEncodedImageFormat.Jpeg), 6), "girada.jpg"));
-        var t = await _b.Rodar("imagens-pdf", e);
-        Assert.True(t.Estado == "concluida", Bancada.Json(t));
-        using var r = DocumentoRender.Abrir(t.Saidas[0].Caminho, null);
-        var mono = r.Renderizar(0, 96, true, true, 0, false);
-        Assert.Equal((96, 96), (mono.Width, mono.Height));
-        Assert.True(mono.Pixels[48 * 96 + 10] < 40 && mono.Pixels[48 * 96 + 86] > 215);
-        var girada = r.Renderizar(1, 96, true, false, 0, false);
-        Assert.Equal((96, 192), (girada.Width, girada.Height));
-        Assert.True(girada.Pixels[(20 * 96 + 48) * 3] > 200 && girada.Pixels[(170 * 96 + 48) * 3 + 2] > 200);   // vermelho em cima, azul embaixo
     }
 
     [Fact]

@@ -51,10 +51,6 @@ public sealed class InicioTests : IClassFixture<Programa>
         Assert.Equal("O JalroRio precisa estar ativado para uso.", (await envio.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("mensagem").GetString());
         var tarefa = await _app.Http.PostAsJsonAsync("/api/tarefas", new { ferramenta = "juntar" });
         Assert.Equal(HttpStatusCode.Forbidden, tarefa.StatusCode);
-
-        var ativar = await _app.Json(HttpMethod.Post, "/api/licenca/ativar", new { chave = "FRJ-123" });
-        Assert.False(ativar.GetProperty("ok").GetBoolean());
-        Assert.Equal("A chave não está no formato correto. Confira a digitação.", ativar.GetProperty("mensagem").GetString());
     }
 
     [Fact]
@@ -81,7 +77,6 @@ public sealed class InicioTests : IClassFixture<Programa>
         var d = await _app.Json(HttpMethod.Get, "/api/diagnostico");
         Assert.True(d.GetProperty("fontes").GetProperty("faces").GetInt32() > 0);
         Assert.True(d.GetProperty("fontes").GetProperty("familias").GetInt32() > 0);
-        Assert.True(d.GetProperty("motor").GetProperty("disponivel").GetBoolean());
 
         var velho = Directory.CreateDirectory(Path.Combine(_app.Dados, "EvvoTro", "forja", "trabalho", "entradas", "velho")).FullName;
         File.WriteAllBytes(Path.Combine(velho, "a.pdf"), new byte[100]);

@@ -42,7 +42,7 @@ public static class Compressor
     public static ResultadoCompressao Comprimir(string entrada, string saida, OpcoesCompressao opcoes, IProgress<(double Fracao, string Texto)>? prog, CancellationToken ct)
     {
         var (dpi, qualidade, rotulo) = Nivel(opcoes.Nivel);
-        var senha = opcoes.Senha ?? PdfOperacoes.ProvedorDeSenha(entrada);
+        var senha = opcoes.Senha;
         long original = new FileInfo(entrada).Length;
         var r = Passada(entrada, saida, senha, opcoes.Cor, dpi, qualidade, prog, ct);
         r.Tentativas = 1;
@@ -144,7 +144,6 @@ public static class Compressor
             }
         }
         catch (Exception e) when (e is InvalidDataException or ArgumentException) { return null; }
-        if (bmp.Format == PixelFormat.Rgba) bmp = ImageOps.FlattenAlpha(bmp, 255, 255, 255);
 
         bool automatico = cor == ModoCor.Automatico && bmp.Format == PixelFormat.Rgb && QuaseCinza(bmp);
         if (bmp.Format == PixelFormat.Rgb && (cor == ModoCor.Cinza || automatico)) bmp = ParaCinza(bmp);

@@ -15,7 +15,7 @@ public static class Conversoes
     /// <summary>Uma imagem por página escolhida, na pasta <paramref name="saida"/> ou, com Zip, no arquivo zip <paramref name="saida"/>.</summary>
     public static ResultadoOperacao PdfParaImagens(string entrada, string saida, OpcoesPdfParaImagens opcoes, IProgress<(double Fracao, string Texto)>? prog, CancellationToken ct)
     {
-        using var doc = DocumentoRender.Abrir(entrada, opcoes.Senha ?? PdfOperacoes.ProvedorDeSenha(entrada));
+        using var doc = DocumentoRender.Abrir(entrada, opcoes.Senha);
         var paginas = string.IsNullOrWhiteSpace(opcoes.Paginas)
             ? Enumerable.Range(1, doc.Paginas).ToList()
             : Intervalos.Ler(opcoes.Paginas, doc.Paginas).SelectMany(f => Enumerable.Range(f.Inicio, f.Fim - f.Inicio + 1)).Distinct().ToList();
@@ -50,9 +50,7 @@ public static class Conversoes
             foreach (var quadro in ImageLoader.Load(File.ReadAllBytes(caminhos[i])))
             {
                 ct.ThrowIfCancellationRequested();
-                var bmp = ImageOps.ApplyOrientation(quadro.Mono is not null ? ImageOps.BitonalToGray(quadro.Mono)! : quadro.Image!, quadro.Orientation);
-                if (bmp.Format == PixelFormat.Rgba) bmp = ImageOps.FlattenAlpha(bmp, 255, 255, 255);
-                else if (bmp.Format == PixelFormat.Cmyk) bmp = ImageOps.ToRgb(bmp);
+                var bmp = ImageOps.ApplyOrientation(quadro.Image!, quadro.Orientation);
                 double largura = bmp.Width * 72.0 / 96, altura = bmp.Height * 72.0 / 96;   // tamanho a 96 ppp, antes de reduzir
                 int maior = Math.Max(bmp.Width, bmp.Height);
                 if (opcoes.MaxPixels > 0 && maior > opcoes.MaxPixels)

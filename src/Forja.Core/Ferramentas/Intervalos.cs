@@ -6,7 +6,7 @@ internal static class Intervalos
     public static List<(int Inicio, int Fim)> Ler(string texto, int total)
     {
         var faixas = new List<(int, int)>();
-        foreach (var parte in texto.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var parte in texto.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             var lados = parte.Split('-', StringSplitOptions.TrimEntries);
             if (lados.Length > 2 || !int.TryParse(lados[0], out var ini) || !int.TryParse(lados[^1], out var fim) || ini < 1 || fim < ini)

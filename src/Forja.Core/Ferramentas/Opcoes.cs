@@ -15,8 +15,8 @@ public enum ModoCor { Manter, Automatico, Cinza }
 
 public sealed class OpcoesCompressao
 {
-    public NivelCompressao Nivel { get; init; } = NivelCompressao.Recomendada;
-    public ModoCor Cor { get; init; } = ModoCor.Automatico;
+    public NivelCompressao Nivel { get; init; }
+    public ModoCor Cor { get; init; }
     public string? Senha { get; init; }
 }
 
@@ -24,12 +24,12 @@ public enum FormatoImagem { Png, Jpeg }
 
 public sealed class OpcoesPdfParaImagens
 {
-    public FormatoImagem Formato { get; init; } = FormatoImagem.Png;
-    public int Dpi { get; init; } = 150;
-    public int QualidadeJpg { get; init; } = 90;
+    public FormatoImagem Formato { get; init; }
+    public int Dpi { get; init; }
+    public int QualidadeJpg { get; init; }
     public bool TonsDeCinza { get; init; }
     /// <summary>"" para todas; senão "1-3,5,9".</summary>
-    public string Paginas { get; init; } = "";
+    public required string Paginas { get; init; }
     public bool Zip { get; init; }
     public string? Senha { get; init; }
 }
@@ -38,9 +38,9 @@ public enum ModoPaginaImagem { TamanhoDaImagem, A4 }
 
 public sealed class OpcoesImagensParaPdf
 {
-    public ModoPaginaImagem Pagina { get; init; } = ModoPaginaImagem.TamanhoDaImagem;
+    public ModoPaginaImagem Pagina { get; init; }
     public double MargemMm { get; init; }
-    public int MaxPixels { get; init; } = 2600;
+    public int MaxPixels { get; init; }
     public int QualidadeJpg { get; init; } = 88;
 }
 

@@ -14,7 +14,7 @@ public static class PdfParaWord
     public static ResultadoOperacao Converter(string entrada, string saida, ModoPdfParaWord modo, string? senha, IProgress<(double Fracao, string Texto)>? prog, CancellationToken ct)
     {
         UglyToad.PdfPig.PdfDocument pdf;
-        try { pdf = UglyToad.PdfPig.PdfDocument.Open(entrada, new ParsingOptions { Password = senha ?? PdfOperacoes.ProvedorDeSenha(entrada) ?? "" }); }
+        try { pdf = UglyToad.PdfPig.PdfDocument.Open(entrada, new ParsingOptions { Password = senha ?? "" }); }
         catch (PdfDocumentEncryptedException ex) { throw new PdfPasswordException(ex); }
         using (pdf)
         {

@@ -17,8 +17,6 @@ public sealed class Bitmap
         Pixels = pixels ?? new byte[largura * altura * Canais(formato)];
     }
 
-    public int Channels => Canais(Format);
-
     public static int Canais(PixelFormat f) => f switch { PixelFormat.Gray => 1, PixelFormat.Rgb => 3, _ => 4 };
 }
 

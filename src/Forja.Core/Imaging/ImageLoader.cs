@@ -2,7 +2,7 @@ using SkiaSharp;
 
 namespace Forja.Core.Imaging;
 
-/// <summary>Uma imagem lida de um arquivo: <see cref="Image"/> ou, para entrada de 1 bit, <see cref="Mono"/>.</summary>
+/// <summary>Uma imagem lida de um arquivo, sempre em <see cref="Image"/> (o ImageLoader não preenche <see cref="Mono"/>).</summary>
 public sealed class LoadedImage
 {
     public Bitmap? Image { get; init; }
@@ -42,26 +42,10 @@ public static class ImageLoader
                 var r = codec.GetPixels(destino, bmp.GetPixels(), opcoes);
                 if (r is not (SKCodecResult.Success or SKCodecResult.IncompleteInput))
                     throw new InvalidDataException("Não foi possível decodificar a imagem (" + r + ").");
-                var imagem = Skia.DeSkia(bmp, formato);
-                lista.Add(EhBilevel(dados)
-                    ? new LoadedImage { Mono = ParaMono(imagem), Orientation = orientacao }
-                    : new LoadedImage { Image = imagem, Orientation = orientacao });
+                lista.Add(new LoadedImage { Image = Skia.DeSkia(bmp, formato), Orientation = orientacao });
             }
         }
         finally { foreach (var b in decodificados) b.Dispose(); }
         return lista;
-    }
-
-    /// <summary>PNG de 1 bit em tons de cinza (IHDR: profundidade 1, tipo de cor 0).</summary>
-    private static bool EhBilevel(byte[] d)
-        => d.Length > 26 && d[0] == 0x89 && d[1] == (byte)'P' && d[2] == (byte)'N' && d[3] == (byte)'G' && d[24] == 1 && d[25] == 0;
-
-    private static MonoBitmap ParaMono(Bitmap cinza)
-    {
-        var m = new MonoBitmap(cinza.Width, cinza.Height);
-        for (int y = 0; y < cinza.Height; y++)
-            for (int x = 0; x < cinza.Width; x++)
-                if (cinza.Pixels[y * cinza.Width + x] < 128) m.Bits[y * m.Stride + (x >> 3)] |= (byte)(0x80 >> (x & 7));
-        return m;
     }
 }

@@ -17,7 +17,7 @@ public static class ImageOps
     public static Bitmap ApplyOrientation(Bitmap bmp, int orientacao)
     {
         if (orientacao is < 2 or > 8) return bmp;
-        int w = bmp.Width, h = bmp.Height, c = bmp.Channels;
+        int w = bmp.Width, h = bmp.Height, c = Bitmap.Canais(bmp.Format);
         bool troca = orientacao >= 5;
         var r = new Bitmap(troca ? h : w, troca ? w : h, bmp.Format);
         for (int y2 = 0; y2 < r.Height; y2++)
@@ -38,10 +38,9 @@ public static class ImageOps
         return r;
     }
 
-    /// <summary>RGBA vira RGB sobre a cor dada; os demais formatos viram RGB.</summary>
+    /// <summary>RGBA vira RGB sobre a cor dada.</summary>
     public static Bitmap FlattenAlpha(Bitmap bmp, byte r, byte g, byte b)
     {
-        if (bmp.Format != PixelFormat.Rgba) return ToRgb(bmp);
         var fundo = new[] { r, g, b };
         var o = new Bitmap(bmp.Width, bmp.Height, PixelFormat.Rgb);
         for (int i = 0, j = 0; j < o.Pixels.Length; i += 4, j += 3)
@@ -52,21 +51,15 @@ public static class ImageOps
         return o;
     }
 
-    /// <summary>Cinza, RGBA (sem o alfa) ou CMYK para RGB.</summary>
+    /// <summary>CMYK para RGB.</summary>
     public static Bitmap ToRgb(Bitmap bmp)
     {
-        if (bmp.Format == PixelFormat.Rgb) return bmp;
         var o = new Bitmap(bmp.Width, bmp.Height, PixelFormat.Rgb);
         var p = bmp.Pixels;
-        for (int i = 0, j = 0; j < o.Pixels.Length; j += 3, i += bmp.Channels)
+        for (int i = 0, j = 0; j < o.Pixels.Length; j += 3, i += 4)
         {
-            if (bmp.Format == PixelFormat.Gray) o.Pixels[j] = o.Pixels[j + 1] = o.Pixels[j + 2] = p[i];
-            else if (bmp.Format == PixelFormat.Rgba) { o.Pixels[j] = p[i]; o.Pixels[j + 1] = p[i + 1]; o.Pixels[j + 2] = p[i + 2]; }
-            else
-            {
-                int k = 255 - p[i + 3];
-                for (int n = 0; n < 3; n++) o.Pixels[j + n] = (byte)((255 - p[i + n]) * k / 255);
-            }
+            int k = 255 - p[i + 3];
+            for (int n = 0; n < 3; n++) o.Pixels[j + n] = (byte)((255 - p[i + n]) * k / 255);
         }
         return o;
     }

@@ -17,6 +17,6 @@ public static class Resampler
             c.Clear(SKColors.Transparent);
             c.DrawImage(imagem, new SKRect(0, 0, largura, altura), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
         }
-        return Skia.DeSkia(destino, bmp.Format == PixelFormat.Cmyk ? PixelFormat.Rgb : bmp.Format);
+        return Skia.DeSkia(destino, bmp.Format);
     }
 }

@@ -8,7 +8,6 @@ internal static class Skia
     /// <summary>Gray vira Gray8; os demais viram RGBA 8888 sem pré-multiplicar.</summary>
     public static SKBitmap ParaSkia(Bitmap bmp)
     {
-        if (bmp.Format == PixelFormat.Cmyk) bmp = ImageOps.ToRgb(bmp);
         if (bmp.Format == PixelFormat.Gray)
         {
             var g = new SKBitmap(new SKImageInfo(bmp.Width, bmp.Height, SKColorType.Gray8, SKAlphaType.Opaque));
