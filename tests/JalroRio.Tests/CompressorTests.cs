@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using Forja.App.Servicos;
+using Forja.Core.Imaging;
 using Forja.Core.Render;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -39,7 +40,7 @@ public sealed class CompressorTests
     }
 
     /// <summary>PDF cuja página mostra a imagem dada (ou nenhuma), direto ou dentro de um XObject de formulário.</summary>
-    private static string Pdf(int w, int h, string espaco, int bpc, byte[]? dados, string filtro = "/FlateDecode", bool emForm = false, string? senha = null)
+    private static string Pdf(int w, int h, string espaco, int bpc, byte[]? dados, string filtro = "/FlateDecode", bool emForm = false)
     {
         var caminho = Path.Combine(Apoio.Temp(), "foto.pdf");
         using var d = new PdfDocument();
@@ -66,7 +67,10 @@ public sealed class CompressorTests
             var img = Objeto("/Image", dados, o =>
             {
                 o.Elements["/Width"] = new PdfInteger(w); o.Elements["/Height"] = new PdfInteger(h);
-                o.Elements["/ColorSpace"] = new PdfName(espaco); o.Elements["/BitsPerComponent"] = new PdfInteger(bpc);
+                o.Elements["/ColorSpace"] = espaco == "/Indexed"
+                    ? new PdfArray(d, new PdfName("/Indexed"), new PdfName("/DeviceRGB"), new PdfInteger(1), new PdfString("\0\0\0\x7f\x7f\x7f"))
+                    : new PdfName(espaco);
+                o.Elements["/BitsPerComponent"] = new PdfInteger(bpc);
                 o.Elements["/Filter"] = new PdfName(filtro);
             });
             var x = emForm ? Objeto("/Form", Encoding.ASCII.GetBytes(desenho), o =>
@@ -79,7 +83,17 @@ public sealed class CompressorTests
         }
         else desenho = "BT /F1 12 Tf 72 720 Td (so texto) Tj ET";
         pagina.Contents.CreateSingleContent().Stream.Value = Encoding.ASCII.GetBytes(desenho);
-        if (senha is not null) { d.SecuritySettings.UserPassword = senha; d.SecuritySettings.OwnerPassword = senha; }
+        d.Save(caminho);
+        return caminho;
+    }
+
+    /// <summary>Cópia do PDF com senha de dono e, se não vazia, uma senha de usuário diferente.</summary>
+    private static string Proteger(string pdf, string usuario, string dono)
+    {
+        var caminho = Path.Combine(Apoio.Temp(), Path.GetFileName(pdf));
+        using var d = PdfReader.Open(pdf, PdfDocumentOpenMode.Modify);
+        d.SecuritySettings.UserPassword = usuario;
+        d.SecuritySettings.OwnerPassword = dono;
         d.Save(caminho);
         return caminho;
     }
@@ -113,6 +127,18 @@ public sealed class CompressorTests
 
         var medio = await Comprimir(pdf, new { nivel = "Medio" });
         Assert.Equal((200, "Média"), (medio.D.GetProperty("dpi").GetInt32(), medio.D.GetProperty("rotulo").GetString()));
+
+        // Como o "Salvar como PDF" do Chromium (o backend PDF do Skia): a foto em JPEG com /ColorSpace [/ICCBased].
+        var jpeg = JpegEncoder.Encode(new Bitmap(1500, 2000, PixelFormat.Rgb, Foto(1500, 2000, false)), 95);
+        var navegador = Apoio.Pdf(1, desenho: (c, _) => { using var i = SKImage.FromEncodedData(jpeg); c.DrawImage(i, new SKRect(0, 0, 595, 842), new SKSamplingOptions()); });
+        Assert.IsType<PdfArray>(PrimeiraImagem(navegador).Elements["/ColorSpace"]);
+        var (tn, dn) = await Comprimir(Proteger(navegador, "", "dono"));
+        Assert.True(tn.Estado == "concluida", Bancada.Json(tn));
+        Assert.True(dn.GetProperty("reducao").GetDouble() > 50, dn.ToString());
+        using (var r = DocumentoRender.Abrir(tn.Saidas[0].Caminho, null)) Assert.Contains(r.Renderizar(0, 30, true, false, 0, false).Pixels, p => p > 0);
+
+        var duas = await Comprimir(Proteger(navegador, "usuario", "dono"), senha: "usuario");
+        Assert.True(duas.T.Estado == "concluida", Bancada.Json(duas.T));
     }
 
     [Fact]
@@ -145,6 +171,10 @@ public sealed class CompressorTests
         var (_, d) = await Comprimir(mono);
         Assert.Equal((1, 0, true, 150), (d.GetProperty("imagensSemPerdas").GetInt32(), d.GetProperty("imagensRecomprimidas").GetInt32(),
             d.GetProperty("pretoEBranco").GetBoolean(), d.GetProperty("dpiTexto").GetInt32()));
+
+        var indexada = await Comprimir(Pdf(400, 600, "/Indexed", 8, Zlib(new byte[400 * 600])));
+        Assert.True(indexada.T.Estado == "concluida", Bancada.Json(indexada.T));
+        Assert.Equal((1, 0), (indexada.D.GetProperty("imagensSemPerdas").GetInt32(), indexada.D.GetProperty("imagensRecomprimidas").GetInt32()));
 
         var texto = Pdf(0, 0, "", 0, null);
         var (t, s) = await Comprimir(texto);

@@ -3,6 +3,7 @@ using Forja.Core.Pdf;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
+using PdfDocument = PdfSharp.Pdf.PdfDocument;
 
 namespace Forja.Core.Ferramentas;
 
@@ -74,8 +75,7 @@ public static class Compressor
         IProgress<(double Fracao, string Texto)>? prog, CancellationToken ct)
     {
         var r = new ResultadoCompressao { Qualidade = qualidade };
-        using var doc = LeitorPdf.Abrir(entrada, senha, PdfDocumentOpenMode.Modify);
-        if (PdfOperacoes.AvisoAssinatura(doc, entrada) is { } aviso) r.Avisos.Add(aviso);
+        using var doc = Abrir(entrada, senha, r.Avisos);
         var vistas = new HashSet<PdfDictionary>();
         int imagens = 0, monocromaticas = 0;
         for (int i = 0; i < doc.PageCount; i++)
@@ -104,7 +104,7 @@ public static class Compressor
                         continue;
                     }
                     var resultado = Recomprimir(x, larguraPol * dpi, alturaPol * dpi, cor, qualidade);
-                    if (resultado is null) continue;
+                    if (resultado is null) { r.ImagensSemPerdas++; continue; }
                     if (resultado.Value.Trocou) r.ImagensRecomprimidas++; else r.ImagensSemPerdas++;
                     if (resultado.Value.Trocou && resultado.Value.Cinza) r.Cinza = true;
                     if (resultado.Value.Trocou && resultado.Value.Automatico) r.CinzaAutomatico = true;
@@ -122,12 +122,42 @@ public static class Compressor
         return r;
     }
 
+    /// <summary>Abre para gravar. Sem a senha do dono (PDF só com senha de dono, ou aberto com a do usuário), as páginas
+    /// vão para um documento novo, sem senha, como nas outras ferramentas.</summary>
+    private static PdfDocument Abrir(string entrada, string? senha, List<string> avisos)
+    {
+        PdfDocument doc;
+        try { doc = LeitorPdf.Abrir(entrada, senha, PdfDocumentOpenMode.Modify); }
+        catch (PdfPasswordException)
+        {
+            using var origem = LeitorPdf.Abrir(entrada, senha, PdfDocumentOpenMode.Import);
+            if (PdfOperacoes.AvisoAssinatura(origem, entrada) is { } a) avisos.Add(a);
+            doc = new PdfDocument();
+            foreach (var p in origem.Pages) doc.AddPage(p);
+            return doc;
+        }
+        if (PdfOperacoes.AvisoAssinatura(doc, entrada) is { } aviso) avisos.Add(aviso);
+        return doc;
+    }
+
     /// <summary>Decodifica a imagem (DCT, ou Flate em DeviceRGB/DeviceGray, 8 bits), reduz ao limite da página e grava
-    /// em JPEG se ficar menor. Null quando a imagem não é de um tipo tratado.</summary>
+    /// em JPEG se ficar menor. Null quando a imagem não é de um tipo tratado (outro espaço de cor, cadeia de filtros).</summary>
     private static (bool Trocou, bool Cinza, bool Automatico)? Recomprimir(PdfDictionary x, double maxLargura, double maxAltura, ModoCor cor, int qualidade)
     {
-        var filtro = x.Elements["/Filter"] is PdfArray { Elements.Count: 1 } a ? a.Elements[0].ToString() : x.Elements.GetName("/Filter");
-        var espaco = x.Elements.GetName("/ColorSpace");
+        var filtro = LeitorPdf.Resolver(x.Elements["/Filter"]) switch
+        {
+            PdfArray { Elements.Count: 1 } a => a.Elements[0].ToString(),
+            PdfName n => n.Value,
+            _ => null,
+        };
+        var espaco = LeitorPdf.Resolver(x.Elements["/ColorSpace"]) switch
+        {
+            PdfName n => n.Value,
+            // [/ICCBased perfil] de 3 ou 1 componentes (o que os navegadores gravam): como RGB ou cinza.
+            PdfArray { Elements.Count: 2 } a when a.Elements[0].ToString() == "/ICCBased" && LeitorPdf.Resolver(a.Elements[1]) is PdfDictionary icc
+                => icc.Elements.GetInteger("/N") switch { 3 => "/DeviceRGB", 1 => "/DeviceGray", _ => null },
+            _ => null,
+        };
         if (x.Stream is null || x.Elements.GetInteger("/BitsPerComponent") != 8 || espaco is not ("/DeviceRGB" or "/DeviceGray")
             || x.Elements.ContainsKey("/Mask") || x.Elements.ContainsKey("/Decode") || filtro is not ("/DCTDecode" or "/FlateDecode")) return null;
         int w = x.Elements.GetInteger("/Width"), h = x.Elements.GetInteger("/Height");
