@@ -76,6 +76,9 @@ $('arq-entrada').onchange = async ev => {
   listarArquivos();
 };
 
+// A senha com que o PDF foi desbloqueado, para as prévias dele.
+const senhaDe = id => arquivos.get(id)?.senha ? '&senha=' + encodeURIComponent(arquivos.get(id).senha) : '';
+
 function listarArquivos() {
   const corpo = $('arq-lista');
   corpo.replaceChildren();
@@ -94,7 +97,7 @@ function listarArquivos() {
     if (a.assinado) info.append(el('div', { className: 'aviso', textContent: 'PDF assinado digitalmente' }));
     if (a.erro) info.append(el('div', { className: 'erro', textContent: a.erro }));
     const miniatura = a.protegido || a.erro || !['pdf', 'imagem'].includes(a.tipo) ? ''
-      : el('img', { className: 'miniatura', src: `/api/previa/${id}?largura=160`, alt: '' });
+      : el('img', { className: 'miniatura', src: `/api/previa/${id}?largura=160${senhaDe(id)}`, alt: '' });
     corpo.append(el('tr', {}, el('td', {}, miniatura), info, el('td', { textContent: a.tipo }),
       el('td', { textContent: a.protegido ? 'protegido' : (a.paginas || '') }), el('td', { textContent: mb(a.tamanho) }),
       el('td', {}, lado), acoes));
@@ -109,20 +112,20 @@ async function remover(id) {
 
 async function desbloquear(a, senha) {
   const { json } = await api('POST', `/api/arquivos/${a.id}/senha`, { senha });
-  if (json.ok) { arquivos.get(a.id).arquivo = json.arquivo; listarArquivos(); }
+  if (json.ok) { Object.assign(arquivos.get(a.id), { arquivo: json.arquivo, senha }); listarArquivos(); }
   $('arq-mensagem').textContent = json.ok ? '' : json.mensagem;
 }
 
 async function paginas(a) {
   $('paginas').hidden = false;
   $('pag-nome').textContent = a.nome;
-  const { json } = await api('GET', `/api/previa/${a.id}/info`);
+  const { json } = await api('GET', `/api/previa/${a.id}/info?${senhaDe(a.id)}`);
   const lista = $('pag-lista');
   lista.replaceChildren();
   if (!json.ok) { $('pag-info').textContent = json.mensagem; return; }
   $('pag-info').textContent = `${json.paginas} página(s)`;
   json.pontos.forEach((p, i) => lista.append(el('img', {
-    src: `/api/previa/${a.id}?pag=${i + 1}&largura=150`, loading: 'lazy',
+    src: `/api/previa/${a.id}?pag=${i + 1}&largura=150${senhaDe(a.id)}`, loading: 'lazy',
     title: `Página ${i + 1} — ${p[0]} × ${p[1]} pt`, alt: `Página ${i + 1}`,
   })));
 }
@@ -169,7 +172,8 @@ $('fer-iniciar').onclick = async () => {
   for (const id of ['fer-erro', 'fer-detalhes']) $(id).textContent = '';
   $('fer-avisos').replaceChildren(); $('fer-saidas').replaceChildren();
   const { json } = await api('POST', '/api/tarefas', {
-    ferramenta: $('fer-nome').value, arquivos: doLado('A'), arquivosB: doLado('B'), opcoes, senha: $('fer-senha').value || null,
+    ferramenta: $('fer-nome').value, arquivos: doLado('A'), arquivosB: doLado('B'), opcoes,
+    senha: $('fer-senha').value || [...arquivos.values()].map(i => i.senha).find(Boolean) || null,
   });
   if (!json.ok) { $('fer-erro').textContent = json.mensagem || 'Não foi possível iniciar a tarefa.'; return; }
   tarefaAtual = json.tarefa;
