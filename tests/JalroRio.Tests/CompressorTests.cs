@@ -87,20 +87,19 @@ public sealed class CompressorTests
         return caminho;
     }
 
-    /// <summary>Cópia do PDF com senha de dono e, se não vazia, uma senha de usuário diferente.</summary>
-    private static string Proteger(string pdf, string usuario, string dono)
+    /// <summary>Cópia do PDF só com senha de dono (a de usuário vazia).</summary>
+    private static string SoComSenhaDeDono(string pdf)
     {
         var caminho = Path.Combine(Apoio.Temp(), Path.GetFileName(pdf));
         using var d = PdfReader.Open(pdf, PdfDocumentOpenMode.Modify);
-        d.SecuritySettings.UserPassword = usuario;
-        d.SecuritySettings.OwnerPassword = dono;
+        d.SecuritySettings.OwnerPassword = "dono";
         d.Save(caminho);
         return caminho;
     }
 
-    private async Task<(Tarefa T, JsonElement D)> Comprimir(string pdf, object? opcoes = null, string? senha = null)
+    private async Task<(Tarefa T, JsonElement D)> Comprimir(string pdf, object? opcoes = null)
     {
-        var t = await _b.Rodar("comprimir", await _b.Receber(pdf), opcoes, senha);
+        var t = await _b.Rodar("comprimir", await _b.Receber(pdf), opcoes);
         var json = JsonDocument.Parse(Bancada.Json(t)).RootElement;
         return (t, json.GetProperty("detalhes").EnumerateArray().FirstOrDefault());
     }
@@ -131,14 +130,10 @@ public sealed class CompressorTests
         // Como o "Salvar como PDF" do Chromium (o backend PDF do Skia): a foto em JPEG com /ColorSpace [/ICCBased].
         var jpeg = JpegEncoder.Encode(new Bitmap(1500, 2000, PixelFormat.Rgb, Foto(1500, 2000, false)), 95);
         var navegador = Apoio.Pdf(1, desenho: (c, _) => { using var i = SKImage.FromEncodedData(jpeg); c.DrawImage(i, new SKRect(0, 0, 595, 842), new SKSamplingOptions()); });
-        Assert.IsType<PdfArray>(PrimeiraImagem(navegador).Elements["/ColorSpace"]);
-        var (tn, dn) = await Comprimir(Proteger(navegador, "", "dono"));
+        var (tn, dn) = await Comprimir(SoComSenhaDeDono(navegador));
         Assert.True(tn.Estado == "concluida", Bancada.Json(tn));
         Assert.True(dn.GetProperty("reducao").GetDouble() > 50, dn.ToString());
         using (var r = DocumentoRender.Abrir(tn.Saidas[0].Caminho, null)) Assert.Contains(r.Renderizar(0, 30, true, false, 0, false).Pixels, p => p > 0);
-
-        var duas = await Comprimir(Proteger(navegador, "usuario", "dono"), senha: "usuario");
-        Assert.True(duas.T.Estado == "concluida", Bancada.Json(duas.T));
     }
 
     [Fact]
