@@ -3,6 +3,8 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using SkiaSharp;
 using UglyToad.PdfPig;
+using A = DocumentFormat.OpenXml.Drawing;
+using Wp = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 
 namespace JalroRio.Tests;
 
@@ -11,18 +13,29 @@ public sealed class WordTests
 {
     private readonly Bancada _b = new();
 
-    /// <summary>Título em negrito de 20 pt, 60 parágrafos (mais de uma página), quebra de página, tabela e figura.</summary>
+    /// <summary>Título num estilo baseado noutro (negrito, 20 pt), 60 parágrafos (mais de uma página), quebra de página,
+    /// partes que cortam palavras e pontuação, quebra de linha, tabela, uma figura PNG e um desenho sem imagem.</summary>
     private static string Docx()
     {
         var caminho = Path.Combine(Apoio.Temp(), "relatorio.docx");
         using var d = WordprocessingDocument.Create(caminho, WordprocessingDocumentType.Document);
+        var principal = d.AddMainDocumentPart();
+        principal.AddNewPart<StyleDefinitionsPart>().Styles = new Styles(
+            new Style(new StyleRunProperties(new Bold(), new FontSize { Val = "40" })) { StyleId = "Titulo", Type = StyleValues.Paragraph },
+            new Style(new BasedOn { Val = "Titulo" }) { StyleId = "Titulo1", Type = StyleValues.Paragraph });
+        var png = principal.AddImagePart(ImagePartType.Png);
+        png.FeedData(new MemoryStream(Apoio.Imagem(100, 100, SKEncodedImageFormat.Png)));
         Paragraph P(string t, RunProperties? rp = null) => new(new Run(rp ?? new RunProperties(), new Text(t)));
-        var corpo = new Body(P("Relatorio Anual", new RunProperties(new Bold(), new FontSize { Val = "40" })));
+        var corpo = new Body(new Paragraph(new ParagraphProperties(new ParagraphStyleId { Val = "Titulo1" }), new Run(new Text("Relatorio Anual"))));
         for (int i = 1; i <= 60; i++) corpo.Append(P($"Paragrafo{i} com algumas palavras para ocupar a linha inteira do texto."));
         corpo.Append(new Paragraph(new Run(new Break { Type = BreakValues.Page })), P("Depois da quebra", new RunProperties(new RunFonts { Ascii = "Fonte Inexistente" })));
+        corpo.Append(new Paragraph(new Run(new Text("Um ") { Space = SpaceProcessingModeValues.Preserve }), new Run(new RunProperties(new Bold()), new Text("negrito")),
+            new Run(new Text(", e")), new Run(new Break(), new Text("Hel")), new Run(new Text("lo"))));
         corpo.Append(new Table(new TableRow(new TableCell(P("CelulaA")), new TableCell(P("CelulaB")))));
+        corpo.Append(new Paragraph(new Run(new Drawing(new Wp.Inline(new Wp.Extent { Cx = 914400, Cy = 914400 },
+            new A.Graphic(new A.GraphicData(new A.Blip { Embed = principal.GetIdOfPart(png) })))))));
         corpo.Append(new Paragraph(new Run(new Drawing())));
-        d.AddMainDocumentPart().Document = new Document(corpo);
+        principal.Document = new Document(corpo);
         return caminho;
     }
 
@@ -37,10 +50,15 @@ public sealed class WordTests
         var textos = pdf.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))).ToList();
         var tudo = string.Join(" ", textos.Take(2));
         Assert.StartsWith("Relatorio Anual Paragrafo1 com", tudo);
+        var letras = pdf.GetPage(1).Letters;
+        Assert.True(letras[0].PointSize > letras.First(l => l.Value == "P").PointSize);   // o título, pelo estilo, é maior
         var posicoes = Enumerable.Range(1, 60).Select(i => tudo.IndexOf($"Paragrafo{i} ")).ToList();
         Assert.True(posicoes.All(p => p >= 0) && posicoes.SequenceEqual(posicoes.Order()));
-        Assert.Equal("Depois da quebra CelulaA | CelulaB", textos[2]);
-        Assert.Contains(t.Avisos, a => a.Contains("imagem(ns) ou desenho(s)"));
+        Assert.Equal("Depois da quebra Um negrito, e Hello CelulaA | CelulaB", textos[2]);
+        var palavras = pdf.GetPage(3).GetWords().ToList();
+        Assert.True(palavras.Single(w => w.Text == "Hello").BoundingBox.Left < palavras.Single(w => w.Text == "negrito,").BoundingBox.Left);   // linha nova
+        Assert.Single(pdf.GetPage(3).GetImages());
+        Assert.Contains(t.Avisos, a => a.StartsWith("1 imagem(ns) ou desenho(s)"));
         Assert.Contains(t.Avisos, a => a.StartsWith("A fonte \"Fonte Inexistente\" não está instalada"));
     }
 
@@ -51,6 +69,8 @@ public sealed class WordTests
         var pdf = Apoio.Pdf(3, senha: "s3nha", desenho: (c, n) =>
         {
             if (n == 3) { c.DrawRect(50, 50, 300, 300, new SKPaint { Color = SKColors.Green }); return; }
+            using var foto = SKImage.FromEncodedData(Apoio.Imagem(200, 100, SKEncodedImageFormat.Jpeg));
+            if (n == 2) c.DrawImage(foto, new SKRect(72, 300, 272, 400), new SKSamplingOptions());
             c.DrawText($"Segunda linha {n}", 72, 200, SKTextAlign.Left, fonte, new SKPaint());
             c.DrawText($"Primeira linha {n}", 72, 100, SKTextAlign.Left, fonte, new SKPaint());
         });
@@ -59,8 +79,9 @@ public sealed class WordTests
         Assert.Equal("doc.docx", t.Saidas[0].Nome);
         using var d = WordprocessingDocument.Open(t.Saidas[0].Caminho, false);
         var pars = d.MainDocumentPart!.Document!.Body!.Elements<Paragraph>()
-            .Select(p => p.Descendants<Break>().Any() ? "<quebra>" : p.InnerText).ToList();
-        Assert.Equal(["Primeira linha 1", "Segunda linha 1", "<quebra>", "Primeira linha 2", "Segunda linha 2", "<quebra>"], pars);
+            .Select(p => p.Descendants<Break>().Any() ? "<quebra>" : p.Descendants<Drawing>().Any() ? "<imagem>" : p.InnerText).ToList();
+        Assert.Equal(["Primeira linha 1", "Segunda linha 1", "<quebra>", "Primeira linha 2", "Segunda linha 2", "<imagem>", "<quebra>"], pars);
+        Assert.Single(d.MainDocumentPart.ImageParts);
         Assert.Equal("28", d.MainDocumentPart.Document.Body.Descendants<FontSize>().First().Val!.Value);
         Assert.Contains(t.Avisos, a => a.EndsWith(": 3."));
     }

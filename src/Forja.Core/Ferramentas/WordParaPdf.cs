@@ -1,20 +1,28 @@
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Forja.Core.Fontes;
 using SkiaSharp;
+using A = DocumentFormat.OpenXml.Drawing;
+using Wp = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 
 namespace Forja.Core.Ferramentas;
 
-/// <summary>Documento do Word (.docx) para PDF: o texto dos parágrafos (negrito, itálico, tamanho e fonte das partes),
-/// quebras de página e as células de cada linha de tabela, distribuído no tamanho e nas margens da seção.</summary>
+/// <summary>Documento do Word (.docx) para PDF: o texto dos parágrafos (negrito, itálico, tamanho e fonte do padrão do
+/// documento, do estilo do parágrafo e das partes), quebras de linha e de página, as células de cada linha de tabela e
+/// as figuras, distribuído no tamanho e nas margens da seção.</summary>
 public static class WordParaPdf
 {
     public static readonly HashSet<string> Extensoes = [".docx"];
 
     private sealed record Estilo(string? Familia, bool Negrito, bool Italico, float Tamanho);
 
-    /// <summary>Um parágrafo: palavras com o estilo de cada uma; Quebra = começa numa página nova.</summary>
-    private sealed record Paragrafo(List<(string Palavra, Estilo Estilo)> Palavras, bool Quebra);
+    /// <summary>Um trecho de texto com o seu estilo. Espaco: vem depois de um espaço (só ali a linha pode quebrar);
+    /// o texto "\n" é uma quebra de linha.</summary>
+    private sealed record Peca(string Texto, Estilo Estilo, bool Espaco);
+
+    /// <summary>Um parágrafo: os trechos, ou uma figura com a largura e a altura em pontos. Quebra = começa numa página nova.</summary>
+    private sealed record Paragrafo(List<Peca> Pecas, bool Quebra, SKImage? Imagem = null, float Largura = 0, float Altura = 0);
 
     public static ResultadoOperacao Converter(string entrada, string saida, IProgress<(double Fracao, string Texto)>? prog, CancellationToken ct)
     {
@@ -28,8 +36,73 @@ public static class WordParaPdf
         float topo = m?.Top?.Value is { } t0 ? Math.Abs(t0) / 20f : 72, base_ = m?.Bottom?.Value is { } b0 ? Math.Abs(b0) / 20f : 72;
 
         var avisos = new List<string>();
-        int figuras = corpo.Descendants<Drawing>().Count() + corpo.Descendants<Picture>().Count();
-        if (figuras > 0) avisos.Add($"{figuras} imagem(ns) ou desenho(s) do documento ficaram de fora do PDF.");
+        var imagens = new List<SKImage>();
+        int semFigura = 0;
+        var estilos = docx.MainDocumentPart!.StyleDefinitionsPart?.Styles;
+        var padrao = Aplicar(new Estilo(null, false, false, 11), estilos?.DocDefaults?.RunPropertiesDefault?.RunPropertiesBaseStyle);
+        Style? Achar(string? id) => id is null ? null : estilos?.Elements<Style>().FirstOrDefault(s => s.StyleId?.Value == id);
+        var estiloPadrao = estilos?.Elements<Style>().FirstOrDefault(s => s.Type?.Value == StyleValues.Paragraph && s.Default?.Value == true)?.StyleId?.Value;
+
+        // O estilo do parágrafo (w:pStyle, ou o padrão), seguindo w:basedOn, sobre o padrão do documento.
+        Estilo DoParagrafo(Paragraph p)
+        {
+            var cadeia = new List<Style>();
+            for (var s = Achar(p.ParagraphProperties?.ParagraphStyleId?.Val?.Value ?? estiloPadrao); s is not null && !cadeia.Contains(s); s = Achar(s.BasedOn?.Val?.Value))
+                cadeia.Insert(0, s);
+            return cadeia.Aggregate(padrao, (e, s) => Aplicar(e, s.StyleRunProperties));
+        }
+
+        // Figura: a imagem do a:blip que o SkiaSharp decodifica, no tamanho do wp:extent (EMU para pontos).
+        Paragrafo? Figura(OpenXmlElement el)
+        {
+            var id = el.Descendants<A.Blip>().FirstOrDefault()?.Embed?.Value;
+            var extensao = el.Descendants<Wp.Extent>().FirstOrDefault();
+            SKImage? img = null;
+            if (id is not null && extensao is not null && docx.MainDocumentPart.TryGetPartById(id, out var parte))
+                using (var s = parte.GetStream()) img = SKImage.FromEncodedData(s);
+            if (img is null) { semFigura++; return null; }
+            imagens.Add(img);
+            return new Paragrafo([], false, img, (extensao!.Cx?.Value ?? 0) / 12700f, (extensao.Cy?.Value ?? 0) / 12700f);
+        }
+
+        // Os trechos das partes (runs); uma quebra de página ou uma figura parte o parágrafo.
+        void Ler(Paragraph p, List<Paragrafo> saida)
+        {
+            var atual = new List<Peca>();
+            int inicio = saida.Count;
+            bool quebra = p.ParagraphProperties?.PageBreakBefore is { } pb && (pb.Val?.Value ?? true), espaco = false;
+            var doParagrafo = DoParagrafo(p);
+            foreach (var run in p.Descendants<Run>())
+            {
+                var estilo = Aplicar(doParagrafo, run.RunProperties);
+                foreach (var el in run.ChildElements)
+                {
+                    if (el is Break { Type.Value: var tipo } && tipo == BreakValues.Page)
+                    {
+                        saida.Add(new Paragrafo(atual, quebra));
+                        atual = new(); quebra = true; espaco = false;
+                    }
+                    else if (el is Break or CarriageReturn) { atual.Add(new Peca("\n", estilo, false)); espaco = false; }
+                    else if (el is Drawing or Picture or AlternateContent && Figura(el) is { } figura)
+                    {
+                        if (atual.Count > 0) saida.Add(new Paragrafo(atual, quebra));
+                        saida.Add(figura with { Quebra = quebra && atual.Count == 0 });
+                        atual = new(); quebra = false; espaco = false;
+                    }
+                    else if (el is Text or TabChar)
+                        foreach (var ch in el is Text tx ? tx.Text : "\t")
+                        {
+                            if (char.IsWhiteSpace(ch)) { espaco = true; continue; }
+                            // O texto sai como está escrito: um trecho novo só depois de um espaço ou com outro estilo.
+                            if (!espaco && atual.Count > 0 && atual[^1] is { Texto: not "\n" } ultimo && ultimo.Estilo == estilo)
+                                atual[^1] = ultimo with { Texto = ultimo.Texto + ch };
+                            else atual.Add(new Peca(ch.ToString(), estilo, espaco));
+                            espaco = false;
+                        }
+                }
+            }
+            if (atual.Count > 0 || quebra || saida.Count == inicio) saida.Add(new Paragrafo(atual, quebra));
+        }
 
         var paragrafos = new List<Paragrafo>();
         foreach (var bloco in corpo.ChildElements)
@@ -38,18 +111,20 @@ public static class WordParaPdf
             else if (bloco is Table tabela)
                 foreach (var linha in tabela.Elements<TableRow>())
                 {
-                    // As células de uma linha da tabela ficam numa linha só.
+                    // As células de uma linha da tabela ficam numa linha só; as figuras delas vêm depois.
                     var celulas = new List<Paragrafo>();
                     foreach (var celula in linha.Elements<TableCell>()) foreach (var cp in celula.Elements<Paragraph>()) Ler(cp, celulas);
-                    var juntas = new List<(string, Estilo)>();
-                    foreach (var c in celulas.Where(c => c.Palavras.Count > 0))
+                    var juntas = new List<Peca>();
+                    foreach (var c in celulas.Where(c => c.Pecas.Count > 0))
                     {
-                        if (juntas.Count > 0) juntas.Add(("|", c.Palavras[0].Estilo));
-                        juntas.AddRange(c.Palavras);
+                        if (juntas.Count > 0) juntas.Add(new Peca("|", c.Pecas[0].Estilo, true));
+                        juntas.AddRange(c.Pecas.Select((pc, i) => i == 0 ? pc with { Espaco = true } : pc));
                     }
                     paragrafos.Add(new Paragrafo(juntas, false));
+                    paragrafos.AddRange(celulas.Where(c => c.Imagem is not null));
                 }
         }
+        if (semFigura > 0) avisos.Add($"{semFigura} imagem(ns) ou desenho(s) do documento ficaram de fora do PDF.");
 
         var catalogo = CatalogoFontes.Padrao;
         var faltando = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -83,37 +158,54 @@ public static class WordParaPdf
                 prog?.Report((i * 100.0 / paragrafos.Count, $"Parágrafo {i + 1} de {paragrafos.Count}"));
                 var par = paragrafos[i];
                 if (par.Quebra && y > topo) NovaPagina();
-                var palavras = par.Palavras;
-                if (palavras.Count == 0) { y += 11 * 1.2f; continue; }
+                if (par.Imagem is { } img)
+                {
+                    // Reduzida para caber na largura do texto e na página; numa página nova se não cabe abaixo.
+                    var f = Math.Min(1, Math.Min((largura - esq - dir) / par.Largura, (altura - topo - base_) / par.Altura));
+                    if (y + par.Altura * f > altura - base_ && y > topo) NovaPagina();
+                    tela!.DrawImage(img, new SKRect(esq, y, esq + par.Largura * f, y + par.Altura * f), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
+                    y += par.Altura * f + 6;
+                    continue;
+                }
+                if (par.Pecas.Count == 0) { y += 11 * 1.2f; continue; }
+                // Palavras: trechos seguidos sem espaço entre eles; a linha só quebra entre palavras ou num "\n".
+                var palavras = new List<List<Peca>>();
+                foreach (var pc in par.Pecas)
+                    if (palavras.Count == 0 || pc.Espaco || pc.Texto == "\n" || palavras[^1][0].Texto == "\n") palavras.Add([pc]);
+                    else palavras[^1].Add(pc);
+                float LarguraEspaco(List<Peca> palavra) => Fonte(palavra[0].Estilo).MeasureText(" ");
                 for (int ini = 0; ini < palavras.Count;)
                 {
                     // Quantas palavras cabem na linha.
                     int fim = ini;
                     float x = 0;
-                    while (fim < palavras.Count)
+                    while (fim < palavras.Count && palavras[fim][0].Texto != "\n")
                     {
-                        var f = Fonte(palavras[fim].Estilo);
-                        var w = f.MeasureText(palavras[fim].Palavra) + (fim > ini ? f.MeasureText(" ") : 0);
+                        var w = palavras[fim].Sum(pc => Fonte(pc.Estilo).MeasureText(pc.Texto)) + (fim > ini ? LarguraEspaco(palavras[fim]) : 0);
                         if (fim > ini && x + w > largura - esq - dir) break;
                         x += w; fim++;
                     }
-                    float alturaLinha = palavras.Skip(ini).Take(fim - ini).Max(p => p.Estilo.Tamanho) * 1.25f;
+                    float alturaLinha = palavras.Skip(ini).Take(Math.Max(1, fim - ini)).SelectMany(p => p).Max(p => p.Estilo.Tamanho) * 1.25f;
                     if (y + alturaLinha > altura - base_ && y > topo) NovaPagina();
                     y += alturaLinha;
                     x = esq;
-                    // Palavras seguidas do mesmo estilo saem num só trecho (com os espaços).
-                    for (int k = ini; k < fim;)
+                    // Trechos seguidos do mesmo estilo saem num só texto, com os espaços entre as palavras.
+                    var trechos = new List<(string Texto, Estilo Estilo)>();
+                    for (int k = ini; k < fim; k++)
+                        for (int j = 0; j < palavras[k].Count; j++)
+                        {
+                            var pc = palavras[k][j];
+                            var texto = (k > ini && j == 0 ? " " : "") + pc.Texto;
+                            if (trechos.Count > 0 && trechos[^1].Estilo == pc.Estilo) trechos[^1] = (trechos[^1].Texto + texto, pc.Estilo);
+                            else trechos.Add((texto, pc.Estilo));
+                        }
+                    foreach (var (texto, estilo) in trechos)
                     {
-                        var estilo = palavras[k].Estilo;
-                        int j = k;
-                        while (j < fim && palavras[j].Estilo == estilo) j++;
-                        var trecho = string.Join(" ", palavras.Skip(k).Take(j - k).Select(p => p.Palavra)) + (j < fim ? " " : "");
                         var f = Fonte(estilo);
-                        tela!.DrawText(trecho, x, y, SKTextAlign.Left, f, tinta);
-                        x += f.MeasureText(trecho);
-                        k = j;
+                        tela!.DrawText(texto, x, y, SKTextAlign.Left, f, tinta);
+                        x += f.MeasureText(texto);
                     }
-                    ini = fim;
+                    ini = fim < palavras.Count && palavras[fim][0].Texto == "\n" ? fim + 1 : fim;
                 }
                 y += 6;
             }
@@ -121,30 +213,14 @@ public static class WordParaPdf
             pdf.Close();
         }
         foreach (var f in fontes.Values) f.Dispose();
+        foreach (var img in imagens) img.Dispose();
         return new ResultadoOperacao { Caminho = saida, Paginas = paginas, Tamanho = new FileInfo(saida).Length, Avisos = avisos };
     }
 
-    /// <summary>Lê as partes (runs) do parágrafo; uma quebra de página parte o parágrafo.</summary>
-    private static void Ler(Paragraph p, List<Paragrafo> saida)
-    {
-        var atual = new List<(string, Estilo)>();
-        bool quebra = p.ParagraphProperties?.PageBreakBefore is { } pb && (pb.Val?.Value ?? true);
-        foreach (var run in p.Descendants<Run>())
-        {
-            var rp = run.RunProperties;
-            var estilo = new Estilo(rp?.RunFonts?.Ascii?.Value, rp?.Bold is { } b && (b.Val?.Value ?? true), rp?.Italic is { } it && (it.Val?.Value ?? true),
-                float.TryParse(rp?.FontSize?.Val?.Value, out var meios) ? meios / 2 : 11);
-            foreach (var el in run.ChildElements)
-            {
-                if (el is Break { Type.Value: var tipo } && tipo == BreakValues.Page)
-                {
-                    saida.Add(new Paragrafo(atual, quebra));
-                    atual = new(); quebra = true;
-                }
-                else if (el is Text or TabChar)
-                    atual.AddRange((el is Text tx ? tx.Text : " ").Split(' ', '\t').Where(w => w.Length > 0).Select(w => (w, estilo)));
-            }
-        }
-        saida.Add(new Paragrafo(atual, quebra));
-    }
+    /// <summary>Aplica ao estilo as propriedades de letra dadas (w:rPr do padrão do documento, de um estilo ou da parte).</summary>
+    private static Estilo Aplicar(Estilo e, OpenXmlElement? rp) => rp is null ? e : new Estilo(
+        rp.GetFirstChild<RunFonts>()?.Ascii?.Value ?? e.Familia,
+        rp.GetFirstChild<Bold>() is { } b ? b.Val?.Value ?? true : e.Negrito,
+        rp.GetFirstChild<Italic>() is { } i ? i.Val?.Value ?? true : e.Italico,
+        float.TryParse(rp.GetFirstChild<FontSize>()?.Val?.Value, out var meios) ? meios / 2 : e.Tamanho);
 }
