@@ -54,9 +54,9 @@ public sealed class WordTests
         Assert.True(letras[0].PointSize > letras.First(l => l.Value == "P").PointSize);   // o título, pelo estilo, é maior
         var posicoes = Enumerable.Range(1, 60).Select(i => tudo.IndexOf($"Paragrafo{i} ")).ToList();
         Assert.True(posicoes.All(p => p >= 0) && posicoes.SequenceEqual(posicoes.Order()));
-        Assert.Equal("Depois da quebra Um negrito, e Hello CelulaA | CelulaB", textos[2]);
+        Assert.Equal("Depois da quebraUm negrito, eHelloCelulaA | CelulaB", string.Concat(pdf.GetPage(3).Letters.Select(l => l.Value)));   // os espaços desenhados
         var palavras = pdf.GetPage(3).GetWords().ToList();
-        Assert.True(palavras.Single(w => w.Text == "Hello").BoundingBox.Left < palavras.Single(w => w.Text == "negrito,").BoundingBox.Left);   // linha nova
+        Assert.True(palavras.Single(w => w.Text == "Hello").BoundingBox.Left < palavras.Single(w => w.Text.StartsWith("negrito")).BoundingBox.Left);   // linha nova
         Assert.Single(pdf.GetPage(3).GetImages());
         Assert.Contains(t.Avisos, a => a.StartsWith("1 imagem(ns) ou desenho(s)"));
         Assert.Contains(t.Avisos, a => a.StartsWith("A fonte \"Fonte Inexistente\" não está instalada"));
