@@ -126,17 +126,16 @@ public static class Compressor
     /// vão para um documento novo, sem senha, como nas outras ferramentas.</summary>
     private static PdfDocument Abrir(string entrada, string? senha, List<string> avisos)
     {
-        PdfDocument doc;
-        try { doc = LeitorPdf.Abrir(entrada, senha, PdfDocumentOpenMode.Modify); }
-        catch (PdfPasswordException)
+        PdfDocument? doc = null, origem;
+        try { doc = origem = LeitorPdf.Abrir(entrada, senha, PdfDocumentOpenMode.Modify); }
+        catch (PdfPasswordException) { origem = LeitorPdf.Abrir(entrada, senha, PdfDocumentOpenMode.Import); }
+        if (PdfOperacoes.AvisoAssinatura(origem, entrada) is { } aviso) avisos.Add(aviso);
+        if (doc is not null) return doc;
+        using (origem)
         {
-            using var origem = LeitorPdf.Abrir(entrada, senha, PdfDocumentOpenMode.Import);
-            if (PdfOperacoes.AvisoAssinatura(origem, entrada) is { } a) avisos.Add(a);
             doc = new PdfDocument();
             foreach (var p in origem.Pages) doc.AddPage(p);
-            return doc;
         }
-        if (PdfOperacoes.AvisoAssinatura(doc, entrada) is { } aviso) avisos.Add(aviso);
         return doc;
     }
 
