@@ -14,7 +14,7 @@ public sealed class WordTests
     private readonly Bancada _b = new();
 
     /// <summary>Título num estilo baseado noutro (negrito, 20 pt), 60 parágrafos (mais de uma página), quebra de página,
-    /// partes que cortam palavras e pontuação, quebra de linha, tabela, uma figura PNG e um desenho sem imagem.</summary>
+    /// partes que cortam palavras e pontuação, quebra de linha, caixa de texto, tabela, sumário (w:sdt), uma figura PNG e um desenho sem imagem.</summary>
     private static string Docx()
     {
         var caminho = Path.Combine(Apoio.Temp(), "relatorio.docx");
@@ -25,13 +25,16 @@ public sealed class WordTests
             new Style(new BasedOn { Val = "Titulo" }) { StyleId = "Titulo1", Type = StyleValues.Paragraph });
         var png = principal.AddImagePart(ImagePartType.Png);
         png.FeedData(new MemoryStream(Apoio.Imagem(100, 100, SKEncodedImageFormat.Png)));
+        // Uma caixa de texto como o Word a grava: no mc:Choice e, de novo, no mc:Fallback.
+        const string caixa = "<w:pict><v:rect><v:textbox><w:txbxContent><w:p><w:r><w:t xml:space=\"preserve\"> Caixa</w:t></w:r></w:p></w:txbxContent></v:textbox></v:rect></w:pict>";
         Paragraph P(string t, RunProperties? rp = null) => new(new Run(rp ?? new RunProperties(), new Text(t)));
         var corpo = new Body(new Paragraph(new ParagraphProperties(new ParagraphStyleId { Val = "Titulo1" }), new Run(new Text("Relatorio Anual"))));
         for (int i = 1; i <= 60; i++) corpo.Append(P($"Paragrafo{i} com algumas palavras para ocupar a linha inteira do texto."));
         corpo.Append(new Paragraph(new Run(new Break { Type = BreakValues.Page })), P("Depois da quebra", new RunProperties(new RunFonts { Ascii = "Fonte Inexistente" })));
         corpo.Append(new Paragraph(new Run(new Text("Um ") { Space = SpaceProcessingModeValues.Preserve }), new Run(new RunProperties(new Bold()), new Text("negrito")),
-            new Run(new Text(", e")), new Run(new Break(), new Text("Hel")), new Run(new Text("lo"))));
-        corpo.Append(new Table(new TableRow(new TableCell(P("CelulaA")), new TableCell(P("CelulaB")))));
+            new Run(new Text(", e")), new Run(new Break(), new Text("Hel")), new Run(new Text("lo")), new Run(new AlternateContent(
+                $"<mc:AlternateContent xmlns:mc=\"http://schemas.openxmlformats.org/markup-compatibility/2006\" xmlns:v=\"urn:schemas-microsoft-com:vml\" xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><mc:Choice Requires=\"v\">{caixa}</mc:Choice><mc:Fallback>{caixa}</mc:Fallback></mc:AlternateContent>"))));
+        corpo.Append(new Table(new TableRow(new TableCell(P("CelulaA")), new TableCell(P("CelulaB")))), new SdtBlock(new SdtContentBlock(P("Sumario"))));
         corpo.Append(new Paragraph(new Run(new Drawing(new Wp.Inline(new Wp.Extent { Cx = 914400, Cy = 914400 },
             new A.Graphic(new A.GraphicData(new A.Blip { Embed = principal.GetIdOfPart(png) })))))));
         corpo.Append(new Paragraph(new Run(new Drawing())));
@@ -54,11 +57,11 @@ public sealed class WordTests
         Assert.True(letras[0].PointSize > letras.First(l => l.Value == "P").PointSize);   // o título, pelo estilo, é maior
         var posicoes = Enumerable.Range(1, 60).Select(i => tudo.IndexOf($"Paragrafo{i} ")).ToList();
         Assert.True(posicoes.All(p => p >= 0) && posicoes.SequenceEqual(posicoes.Order()));
-        Assert.Equal("Depois da quebraUm negrito, eHelloCelulaA | CelulaB", string.Concat(pdf.GetPage(3).Letters.Select(l => l.Value)));   // os espaços desenhados
+        Assert.Equal("Depois da quebraUm negrito, eHello CaixaCelulaA | CelulaBSumario", string.Concat(pdf.GetPage(3).Letters.Select(l => l.Value)));   // os espaços desenhados
         var palavras = pdf.GetPage(3).GetWords().ToList();
         Assert.True(palavras.Single(w => w.Text == "Hello").BoundingBox.Left < palavras.Single(w => w.Text.StartsWith("negrito")).BoundingBox.Left);   // linha nova
         Assert.Single(pdf.GetPage(3).GetImages());
-        Assert.Contains(t.Avisos, a => a.StartsWith("1 imagem(ns) ou desenho(s)"));
+        Assert.Contains(t.Avisos, a => a.StartsWith("2 imagem(ns) ou desenho(s)"));
         Assert.Contains(t.Avisos, a => a.StartsWith("A fonte \"Fonte Inexistente\" não está instalada"));
     }
 

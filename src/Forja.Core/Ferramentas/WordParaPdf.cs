@@ -72,7 +72,8 @@ public static class WordParaPdf
             int inicio = saida.Count;
             bool quebra = p.ParagraphProperties?.PageBreakBefore is { } pb && (pb.Val?.Value ?? true), espaco = false;
             var doParagrafo = DoParagrafo(p);
-            foreach (var run in p.Descendants<Run>())
+            // O texto de uma caixa de texto vem uma vez: a cópia do mc:Fallback fica de fora.
+            foreach (var run in p.Descendants<Run>().Where(r => !r.Ancestors<AlternateContentFallback>().Any()))
             {
                 var estilo = Aplicar(doParagrafo, run.RunProperties);
                 foreach (var el in run.ChildElements)
@@ -104,8 +105,10 @@ public static class WordParaPdf
             if (atual.Count > 0 || quebra || saida.Count == inicio) saida.Add(new Paragrafo(atual, quebra));
         }
 
+        // Os blocos, com os de dentro dos controles de conteúdo (w:sdt: o sumário, a folha de rosto).
+        IEnumerable<OpenXmlElement> Blocos(OpenXmlElement pai) => pai.ChildElements.SelectMany(b => b is SdtBlock { SdtContentBlock: { } conteudo } ? Blocos(conteudo) : [b]);
         var paragrafos = new List<Paragrafo>();
-        foreach (var bloco in corpo.ChildElements)
+        foreach (var bloco in Blocos(corpo))
         {
             if (bloco is Paragraph p) Ler(p, paragrafos);
             else if (bloco is Table tabela)
@@ -113,7 +116,7 @@ public static class WordParaPdf
                 {
                     // As células de uma linha da tabela ficam numa linha só; as figuras delas vêm depois.
                     var celulas = new List<Paragrafo>();
-                    foreach (var celula in linha.Elements<TableCell>()) foreach (var cp in celula.Elements<Paragraph>()) Ler(cp, celulas);
+                    foreach (var celula in linha.Elements<TableCell>()) foreach (var cp in Blocos(celula).OfType<Paragraph>()) Ler(cp, celulas);
                     var juntas = new List<Peca>();
                     foreach (var c in celulas.Where(c => c.Pecas.Count > 0))
                     {
