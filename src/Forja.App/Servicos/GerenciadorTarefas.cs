@@ -255,11 +255,11 @@ public sealed class GerenciadorTarefas
                 var pastaLote = Livre(pasta, "União múltipla " + DateTime.Now.ToString("yyyy-MM-dd HH'h'mm"));
                 Directory.CreateDirectory(pastaLote);
                 gerando(pastaLote);
-                var respondem = PrepararPdfs(entradas, trabalho, t, ct, cfg);
-                var respondidos = PrepararPdfs(entradasB, trabalho, t, ct, cfg);
+                var ladoA = PrepararPdfs(entradas, trabalho, t, ct, cfg);
+                var ladoB = PrepararPdfs(entradasB, trabalho, t, ct, cfg);
                 n = 1;
                 var antes = Str(o, "posicao", "antes") != "depois"; // por padrão, "antes"
-                var resultados = PdfOperacoes.UniaoMultiplaDetalhada(respondem, respondidos, antes, pastaLote, Prog(), ct);
+                var resultados = PdfOperacoes.UniaoMultiplaDetalhada(ladoA, ladoB, antes, pastaLote, Prog(), ct);
                 foreach (var r in resultados) t.Avisos.AddRange(r.Avisos);
                 // A pasta-lote é a saída registrada.
                 Registrar(_armazem.RegistrarSaida(pastaLote, 0));
@@ -277,12 +277,12 @@ public sealed class GerenciadorTarefas
                 var f = entradas.FirstOrDefault() ?? throw new InvalidOperationException("Selecione um PDF.");
                 var modo = Enum.TryParse<ModoDivisao>(Str(o, "modo", "Partes"), true, out var md) ? md : ModoDivisao.Partes;
                 var intervalos = Str(o, "intervalos", "");
-                var pasta2 = Livre(pasta, Path.GetFileNameWithoutExtension(f.Nome) + "_partes");
-                Directory.CreateDirectory(pasta2);
-                gerando(pasta2); n = 1;
-                var itens = PdfOperacoes.DividirDetalhado(f.Caminho, pasta2, modo, Int(o, "valor", 2), intervalos, Prog(), ct);
+                var pastaPartes = Livre(pasta, Path.GetFileNameWithoutExtension(f.Nome) + "_partes");
+                Directory.CreateDirectory(pastaPartes);
+                gerando(pastaPartes); n = 1;
+                var itens = PdfOperacoes.DividirDetalhado(f.Caminho, pastaPartes, modo, Int(o, "valor", 2), intervalos, Prog(), ct);
                 foreach (var r in itens) t.Avisos.AddRange(r.Avisos);
-                Registrar(_armazem.RegistrarSaida(pasta2, 0));
+                Registrar(_armazem.RegistrarSaida(pastaPartes, 0));
                 t.Detalhes.Add(new { arquivos = itens.Count, lista = itens.Select(r => new { nome = Path.GetFileName(r.Caminho), paginas = r.Paginas }).ToList() });
                 break;
             }
