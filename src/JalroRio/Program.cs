@@ -295,14 +295,21 @@ internal class Program
         app.MapPost("/api/tarefas/{id}/cancelar", (string id) => { tarefas.Cancelar(id); return Results.Ok(new { ok = true }); });
 
         // ---------- saídas ---------
+        var travaZip = new object();
         app.MapGet("/api/saidas/{id}/baixar", (string id) =>
         {
             var s = armazem.Saida(id);
             if (s == null) return Results.NotFound();
             if (!s.Pasta) return Results.File(s.Caminho, MimeDe(s.Caminho), s.Nome, enableRangeProcessing: true);
-            // pasta vira ZIP (gerado uma vez por id)
+            // pasta vira ZIP (gerado uma vez por id, num .tmp que só vira .zip quando completo)
             string zip = Path.Combine(Pastas.Criar(Path.Combine(Pastas.Trabalho, "zips")), s.Id + ".zip");
-            if (!File.Exists(zip)) ZipFile.CreateFromDirectory(s.Caminho, zip, CompressionLevel.Fastest, false);
+            lock (travaZip)
+                if (!File.Exists(zip))
+                {
+                    File.Delete(zip + ".tmp");   // sobra de uma tentativa que falhou
+                    ZipFile.CreateFromDirectory(s.Caminho, zip + ".tmp", CompressionLevel.Fastest, false);
+                    File.Move(zip + ".tmp", zip);
+                }
             return Results.File(zip, "application/zip", s.Nome + ".zip");
         });
 
