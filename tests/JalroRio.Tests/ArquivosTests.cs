@@ -49,6 +49,10 @@ public sealed class ArquivosTests
             Assert.True(b.GetPixel(150, 50).Red > 240 && b.GetPixel(150, 50).Blue > 240);   // transparente virou branco
             Assert.True(b.GetPixel(20, 50).Red > 200 && b.GetPixel(20, 50).Green < 60);
         }
+        // Trocada no mesmo caminho: a miniatura é a da imagem nova.
+        File.WriteAllBytes(png, Apoio.Imagem(200, 400, SKEncodedImageFormat.Png));
+        File.SetLastWriteTimeUtc(png, DateTime.UtcNow.AddMinutes(1));
+        using (var b = SKBitmap.Decode(previa.MiniaturaImagem(png, 200))) Assert.Equal((200, 400), (b.Width, b.Height));
         // Guardada deitada (400 x 200, vermelho à esquerda) com orientação 6: em pé, 200 x 400, vermelho em cima.
         var jpg = Path.Combine(Apoio.Temp(), "b.jpg");
         File.WriteAllBytes(jpg, Apoio.ComOrientacao(Apoio.Imagem(400, 200, SKEncodedImageFormat.Jpeg), 6));

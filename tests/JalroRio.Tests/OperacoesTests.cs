@@ -24,6 +24,9 @@ public sealed class OperacoesTests
         var semMarcadores = await _b.Rodar("juntar", e, new { marcadores = false, nome = "tudo" });
         Assert.Equal("tudo.pdf", semMarcadores.Saidas[0].Nome);
         using (var d = Ler(semMarcadores.Saidas[0].Caminho)) Assert.Empty(d.Outlines);
+        // Apagada a saída, o mesmo nome volta a servir.
+        File.Delete(semMarcadores.Saidas[0].Caminho);
+        Assert.Equal("tudo.pdf", (await _b.Rodar("juntar", e, new { nome = "tudo" })).Saidas[0].Nome);
 
         var um = await _b.Rodar("juntar", e.Take(1));
         Assert.Equal(("erro", "Selecione pelo menos dois arquivos para juntar."), (um.Estado, um.Erro));

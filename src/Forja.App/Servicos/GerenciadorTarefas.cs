@@ -90,9 +90,11 @@ public sealed class GerenciadorTarefas
     private void Executar(Tarefa t, PedidoTarefa p)
     {
         // Registra o caminho da saída em construção para que uma exceção limpe aquele trabalho, não o anterior.
+        // Pronta (ou apagada), a saída deixa de ser reservada: daí em diante vale o que há no disco.
         string? emCurso = null;
-        try { Executar(t, p, c => emCurso = c); }
+        try { Executar(t, p, c => { lock (TravaNomes) Reservados.Remove(emCurso ?? ""); emCurso = c; }); }
         catch (Exception) { if (emCurso is not null) ApagarParcial(emCurso); throw; }
+        finally { lock (TravaNomes) Reservados.Remove(emCurso ?? ""); }
     }
 
     private static void ApagarParcial(string caminho)

@@ -114,7 +114,8 @@ public static class Janela
                     _ajuste = Task.Run(() => MaximizarQuandoAparecer(antes));
                 if (processo is not null)
                 {
-                    if (ProcessoJanela is null || ProcessoJanela.HasExited) ProcessoJanela = processo;
+                    if (ProcessoJanela is null || ProcessoJanela.HasExited) { ProcessoJanela?.Dispose(); ProcessoJanela = processo; }
+                    else processo.Dispose();
                     return true;
                 }
             }

@@ -97,7 +97,7 @@ public sealed class ServicoPrevia
     /// encolhida para a largura pedida. Em arquivo com várias imagens: miniatura da primeira.</summary>
     public byte[] MiniaturaImagem(string caminho, int largura)
     {
-        var chave = $"img|{caminho}|{largura}";
+        var chave = $"img|{caminho}|{largura}|{File.GetLastWriteTimeUtc(caminho).Ticks}";
         if (_cache.TryGetValue(chave, out var c)) return c;
 
         var li = ImageLoader.Load(File.ReadAllBytes(caminho))[0];
